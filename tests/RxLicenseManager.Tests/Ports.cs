@@ -1,9 +1,6 @@
 using System.Net.Sockets;
 using System.Text.Json;
 
-// The tests share the stand-in stack's ports, so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace RxLicenseManager.Tests
 {
 	internal static class Ports

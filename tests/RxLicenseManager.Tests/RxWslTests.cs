@@ -5,6 +5,7 @@ using RxLicenseManager.LicenseManagerService;
 namespace RxLicenseManager.Tests
 {
 	/// <summary>Runs against the stand-ins of stubs/, which the test command puts first on PATH.</summary>
+	[Collection("Stack")] // The tests of this collection share the stand-in stack's ports, so they run one at a time.
 	public class RxWslTests
 	{
 		private static async Task<bool> BecomesReady(RxWsl wsl)

@@ -6,6 +6,7 @@ namespace RxLicenseManager.Tests
 	/// Starts the service from this folder as its own process, with the stand-ins of stubs/ first on
 	/// PATH, and reads the log file that it writes beside the executable.
 	/// </summary>
+	[Collection("Stack")] // The tests of this collection share the stand-in stack's ports, so they run one at a time.
 	public class ServiceTests
 	{
 		private static string ReadLog()

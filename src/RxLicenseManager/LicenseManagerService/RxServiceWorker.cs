@@ -174,9 +174,9 @@ namespace RxLicenseManager.LicenseManagerService
                 {
                     logger.LogWarning("Service readiness check cancelled for {ServiceType}",
                         service.GetType().Name);
-                    // Cancellation returns false instead of throwing. The caller then counts it as
-                    // a failed round, and its next Task.Delay throws on the cancelled token.
-                    return false;
+                    // Rethrown, so a stop during startup is not taken for a failed round that
+                    // restarts the service.
+                    throw;
                 }
 
                 currentDelayMs = nextDelayMs;
@@ -199,6 +199,10 @@ namespace RxLicenseManager.LicenseManagerService
         {
             logger.LogInformation("Service is stopping.");
 
+            // The keep-alive loop is cancelled and awaited first, so it cannot restart a service
+            // that has just been stopped.
+            await base.StopAsync(stoppingToken);
+
             try
             {
                 foreach (var service in services)
@@ -212,8 +216,6 @@ namespace RxLicenseManager.LicenseManagerService
             {
                 logger.LogError(e, "Error stopping the service: " + e.Message + ".");
             }
-
-            await base.StopAsync(stoppingToken);
         }
         
         /// <summary>

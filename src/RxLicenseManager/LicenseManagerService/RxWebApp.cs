@@ -132,7 +132,7 @@ namespace RxLicenseManager.LicenseManagerService
             }
 
             // === Build -D flags dynamically ===
-            string dFlags = "";
+            var dFlags = new List<string>();
             
             // systemProps: k=v from port-config + env. Skip missing/empty.
             var systemProps = new Dictionary<string, string?>
@@ -147,24 +147,19 @@ namespace RxLicenseManager.LicenseManagerService
 
             foreach (var kvp in systemProps)
             {
-                // Flags are joined with a trailing space each. For example, UI_PORT 8080 and
-                // user.timezone Europe/Berlin give "-DUI_PORT=8080 -Duser.timezone=Europe/Berlin "
-                // before -jar.
+                // Each flag is one argument, so a value holding spaces or quotes stays whole. For
+                // example, UI_PORT 8080 gives -DUI_PORT=8080 before -jar.
                 if (string.IsNullOrWhiteSpace(kvp.Value)) continue; // skip null/empty/whitespace
-                dFlags += $"-D{kvp.Key}={kvp.Value} ";
+                dFlags.Add($"-D{kvp.Key}={kvp.Value}");
             }
 
             string javaExePath = Path.Combine(AppContext.BaseDirectory, "openjdk-17", "bin", "java.exe");
 
-            string javaRunApp = "-jar \"" + javaAppLocation + "\"";
-
             // Final arguments: put -D flags before -jar so the JVM reads them as system properties
-            string arguments = $"{dFlags}{javaRunApp}";
+            List<string> arguments = [.. dFlags, "-jar", javaAppLocation];
 
-            var startInfo = new ProcessStartInfo
+            var startInfo = new ProcessStartInfo(javaExePath, arguments)
             {
-                FileName = javaExePath,
-                Arguments = arguments,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 Verb = "runas",
@@ -175,6 +170,7 @@ namespace RxLicenseManager.LicenseManagerService
             try
             {
                 // Output redirection requires UseShellExecute to be false.
+                javaAppProcess?.Dispose();
                 javaAppProcess = Process.Start(startInfo);
                 if (javaAppProcess == null)
                 {

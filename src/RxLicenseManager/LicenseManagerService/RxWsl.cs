@@ -126,6 +126,7 @@ namespace RxLicenseManager.LicenseManagerService
 			}
 
 			logger.LogWarning("WSL or ports not healthy. Attempting recovery using PowerShell script.");
+			StopStartupScript();
 			RunStartupScript(); // PowerShell script is self-healing and idempotent
 		}
 
@@ -218,6 +219,7 @@ namespace RxLicenseManager.LicenseManagerService
 					StandardErrorEncoding = Encoding.UTF8
 				};
 
+				scriptProcess?.Dispose();
 				scriptProcess = new Process { StartInfo = psi, EnableRaisingEvents = true };
 
 				// Handle logs as they arrive
@@ -394,7 +396,7 @@ namespace RxLicenseManager.LicenseManagerService
 
 		private string ExecuteWslCommand(string wslCmd)
 		{
-			var proc = new Process
+			using var proc = new Process
 			{
 				StartInfo = new ProcessStartInfo
 				{

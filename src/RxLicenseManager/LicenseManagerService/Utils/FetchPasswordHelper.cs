@@ -34,14 +34,9 @@ namespace RxLicenseManager.LicenseManagerService.Utils
 					throw new InvalidOperationException($"Invalid UserAccount '{serviceAccount}', expected 'DOMAIN\\USERNAME'.");
 				}
 
-				string userName = serviceAccount[(slashIdx + 1)..];
-
-				// The user's profile path is built from a fixed C:\Users root and the account
-				// name, not read from the profile, so a profile stored elsewhere is not found.
-				string[] parts = ["C:\\Users",
-								  userName,
-								  "AppData",
-								  "Local",
+				// The local application data folder of the account the service runs as, wherever
+				// its profile is stored, including the system account's.
+				string[] parts = [Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
 								  WslDistroName];
 
 				// Combine them into a single file path using Path.Combine
