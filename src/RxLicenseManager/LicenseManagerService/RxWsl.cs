@@ -55,9 +55,9 @@ namespace RxLicenseManager.LicenseManagerService
 		{
 			get
 			{
-				// The quadrupled braces pass through interpolation as {{.State}}, which is the Go
-				// template Docker expects; the command prints one state per container line.
-				return SecureWsl($"docker compose --env-file /opt/license-manager/.env --project-directory /opt/license-manager -f /opt/license-manager/docker-compose.yml ps --format \"{{{{.State}}}}\"");
+				// {{.State}} is the Go template Docker expects; the command prints one state per
+				// container line.
+				return SecureWsl("docker compose --env-file /opt/license-manager/.env --project-directory /opt/license-manager -f /opt/license-manager/docker-compose.yml ps --format \"{{.State}}\"");
 			}
 		}
 
@@ -65,7 +65,7 @@ namespace RxLicenseManager.LicenseManagerService
 		{
 			get
 			{
-				return SecureWsl($"docker info");
+				return SecureWsl("docker info");
 			}
 		}
 
@@ -187,20 +187,19 @@ namespace RxLicenseManager.LicenseManagerService
 				// Insert our prolog right after the script's param block, or append it if there is none.
 				using var sr = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
 				var original = sr.ReadToEnd();
-				var waslpath = AppContext.BaseDirectory.TrimEnd('\\', '/');
+				var baseDirectory = AppContext.BaseDirectory.TrimEnd('\\', '/');
 				// {0} is the quoted base directory and {1} the quoted distro name; the script's
 				// root variables point at the install folder because the script comes from STDIN
 				// and has no file path.
 				const string prolog = "\r\n# injected by service\r\nSet-StrictMode -Version Latest\r\n$ErrorActionPreference = 'Stop'\r\nSet-Location -LiteralPath {0};\r\n$script:PSScriptRoot = {0};\r\n$PSScriptRoot       = {0};\r\n$ScriptRoot = {0};\r\n\r\n# Provide param values explicitly:\r\n$script:Distro     = {1}\r\n$script:PGUserName = 'postgres'\r\n\r\nWrite-Output '[PS] prolog attached'\r\n";
-				var injected = string.Format(prolog, PsQuote(waslpath), PsQuote(WslDistroName));
+				var injected = string.Format(prolog, PsQuote(baseDirectory), PsQuote(WslDistroName));
 
-				string content;
 				// Singleline lets [^\)] span lines, but the match stops at the first ')', so a
 				// param block holding parentheses would have the prolog put inside it.
 				var m = Regex.Match(original, @"^\s*param\s*\([^\)]*\)\s*", RegexOptions.Singleline);
 				// The prolog has to follow param because PowerShell accepts a param block only as
 				// the first statement.
-				content = m.Success
+				var content = m.Success
 					? original.Insert(m.Length, injected)
 					: original + injected;
 
@@ -474,6 +473,6 @@ namespace RxLicenseManager.LicenseManagerService
 			}
 			return text;
 		}
-		#endregion Private helperss
+		#endregion Private helpers
 	}
 }
