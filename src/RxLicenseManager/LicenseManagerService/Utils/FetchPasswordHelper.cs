@@ -21,26 +21,22 @@ namespace RxLicenseManager.LicenseManagerService.Utils
 				var effectiveIdentity = WindowsIdentity.GetCurrent()?.Name; // DOMAIN\User or SYSTEM
 				logger?.LogInformation("[FetchPw] Effective identity: {Identity}", effectiveIdentity);
 
-				var serviceAccount = effectiveIdentity;
-				if (string.IsNullOrWhiteSpace(serviceAccount) || !serviceAccount.Contains('\\'))
+				if (string.IsNullOrWhiteSpace(effectiveIdentity) || !effectiveIdentity.Contains('\\'))
 				{
-					throw new InvalidOperationException("Null/empty or Invalid domain and username found - " + serviceAccount);
+					throw new InvalidOperationException("Null/empty or Invalid domain and username found - " + effectiveIdentity);
 				}
 
 				// DOMAIN\USERNAME or LOCALCOMPUTERNAME\USERNAME
-				var slashIdx = serviceAccount.IndexOf('\\');
-				if (slashIdx < 0 || slashIdx == serviceAccount.Length - 1)
+				var slashIdx = effectiveIdentity.IndexOf('\\');
+				if (slashIdx < 0 || slashIdx == effectiveIdentity.Length - 1)
 				{
-					throw new InvalidOperationException($"Invalid UserAccount '{serviceAccount}', expected 'DOMAIN\\USERNAME'.");
+					throw new InvalidOperationException($"Invalid UserAccount '{effectiveIdentity}', expected 'DOMAIN\\USERNAME'.");
 				}
 
 				// The local application data folder of the account the service runs as, wherever
 				// its profile is stored, including the system account's.
-				string[] parts = [Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-								  WslDistroName];
-
-				// Combine them into a single file path using Path.Combine
-				string baseStorageFolder = Path.Combine(parts);
+				string baseStorageFolder = Path.Combine(
+					Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), WslDistroName);
 				string rxFilePath = Path.Combine(baseStorageFolder, "RanorexSubscriptionLicenseManager-wsl.rx");
 
 				if (!File.Exists(rxFilePath))
