@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.ServiceProcess;
 using Karambolo.Extensions.Logging.File;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

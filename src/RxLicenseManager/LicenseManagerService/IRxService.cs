@@ -1,10 +1,9 @@
 namespace RxLicenseManager.LicenseManagerService
 {
-	// Extend IRxService to support both sync Start/Stop and async IsReadyAsync
 	internal interface IRxService
 	{
 		/// <summary>
-		/// Exposes an ordering priority for the hosting code; this class uses 1.
+		/// Exposes an ordering priority for the hosting code; lower values start first.
 		/// </summary>
 		int Priority { get; }
 		void Start();
